@@ -1,0 +1,12 @@
+using System;
+
+namespace ZalvaZo.Common.Logging
+{
+	public class ConsoleLogger : ILogger
+	{
+		public void Debug(string message)
+		{
+			Console.WriteLine(message);
+		}
+	}
+}

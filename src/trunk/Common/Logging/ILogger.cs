@@ -1,0 +1,7 @@
+namespace ZalvaZo.Common.Logging
+{
+	public interface ILogger
+	{
+		void Debug(string message);
+	}
+}

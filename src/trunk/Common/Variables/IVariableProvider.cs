@@ -1,0 +1,7 @@
+namespace ZalvaZo.Common.Variables
+{
+	public interface IVariableProvider
+	{
+		T GetVariable<T>(Variable<T> variable);
+	}
+}
