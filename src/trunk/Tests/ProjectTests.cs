@@ -9,7 +9,7 @@ using ZalvaZo.Common.Variables;
 
 namespace ZalvaZo.Cloud.Tests
 {
-	// every class that sets PROJECTS_STORE_ROOT_DIRPATH is in this collection, so that they run one at a time
+	// every class that sets PROJECTS_STORE_ROOT_DIRPATH or registers in DIContainer is in this collection, so that they run one at a time
 	[Collection("Store")]
 	public class ProjectTests : IDisposable
 	{
