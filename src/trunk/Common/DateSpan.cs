@@ -14,7 +14,7 @@ namespace ZalvaZo.Common
 
 		public static DateSpan Parse(string text)
 		{
-			Match match = Regex.Match(text ?? "", @"^P(?:(\d+)Y)?(?:(\d+)M)?(?:(\d+)D)?$");
+			Match match = Regex.Match(text, @"^P(?:(\d+)Y)?(?:(\d+)M)?(?:(\d+)D)?$");
 			if (!match.Success || text == "P")
 				throw new Exception("Invalid date span: " + text);
 
