@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -137,7 +138,7 @@ namespace ZalvaZo.Cloud.Stubs
 				string settingsPath = Path.Combine(dirPath, card.Value + ".xml");
 				project.Content.Cards.Add(new CardDTO
 				{
-					CardType = card.Value,
+					CardType = (string)manifest.Element("CardTypes").Elements().FirstOrDefault(ct => (string)ct.Element("CDPID") == card.Value)?.Element("ID"),
 					FileName = card.Value + ".cdp",
 					FileContent = File.ReadAllBytes(Path.Combine(dirPath, card.Value + ".cdp")),
 					SettingsFileContent = File.Exists(settingsPath) ? File.ReadAllBytes(settingsPath) : null

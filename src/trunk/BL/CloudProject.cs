@@ -108,7 +108,7 @@ namespace ZalvaZo.Cloud.BL
 				string cardPath = Path.Combine(projectDirPath, cardDTO.FileName);
 				EnsureInsideDirectory(projectDirPath, cardPath);
 
-				var cloudCard = new CloudCard(cardDTO.CardType, cardPath);
+				var cloudCard = new CloudCard(Path.GetFileNameWithoutExtension(cardDTO.FileName), cardPath);
 				cards.Add(cloudCard);
 
 				FileHelpers.WriteFileContent(cardPath, cardDTO.FileContent);

@@ -24,7 +24,7 @@ namespace ZalvaZo.Cloud.Protocol
 
 	public class CardDTO
 	{
-		// the card's CDP id, as the manifest lists it under Cards
+		// the ID of the card type that uses the card
 		public string CardType { get; set; }
 
 		public string FileName { get; set; }

@@ -61,7 +61,9 @@ namespace ZalvaZo.Cloud.Tests
 
 			File.WriteAllText(serverManifestPath, File.ReadAllText(serverManifestPath).Replace("P6M", "P3M"));
 			File.SetLastWriteTime(serverManifestPath, DateTime.Now.AddMinutes(1));
-			Assert.Equal("P3M", store.OpenProjectFromServer(url, "secret", 7).Manifest.ExpirationPeriod);
+			project = store.OpenProjectFromServer(url, "secret", 7);
+			Assert.Equal("P3M", project.Manifest.ExpirationPeriod);
+			Assert.Equal(Path.Combine(dirPath, "front.cdp"), project.GetCardByID("standard").FilePath);
 
 			Assert.Contains("Unauthorized", Assert.Throws<Exception>(() => store.OpenProjectFromServer(url, "wrong", 7)).Message);
 		}
