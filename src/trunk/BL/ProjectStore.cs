@@ -79,8 +79,8 @@ namespace ZalvaZo.Cloud.BL
 		public CloudProject OpenOrCreateProject(int projectId)
 		{
 			// each project is stored in its own subfolder inside Projects folder
-			string[] projectDirs = Directory.GetDirectories(projectsDirPath);
-			foreach (var customerDirPath in projectDirs)
+			string[] customerDirs = Directory.GetDirectories(projectsDirPath);
+			foreach (var customerDirPath in customerDirs)
 			{
 				string[] projectDirPaths = Directory.GetDirectories(customerDirPath);
 				foreach(string projectDirPath in projectDirPaths)
@@ -174,9 +174,9 @@ namespace ZalvaZo.Cloud.BL
 
 		public string GetProjectDirPath(ProjectDTO project)
 		{
-			string handy = Path.Combine(Path.Combine(projectsDirPath, project.CustomerName), project.Name);
-			EnsureInsideDirectory(projectsDirPath, handy);
-			return handy;
+			string projectDirPath = Path.Combine(Path.Combine(projectsDirPath, project.CustomerName), project.Name);
+			EnsureInsideDirectory(projectsDirPath, projectDirPath);
+			return projectDirPath;
 		}
 
 		private static void EnsureInsideDirectory(string baseDirPath, string path)
