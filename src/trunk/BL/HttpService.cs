@@ -41,15 +41,12 @@ namespace ZalvaZo.Cloud.BL
 		/// </summary>
 		T IHttpService.Get<T>(string url)
 		{
-			var task = httpClient.GetAsync(url);
-			var response = task.Result;
+			var response = httpClient.GetAsync(url).Result;
 
 			if(response.IsSuccessStatusCode == false)
 				throw new Exception("HTTP GET to url " + url + " failed with status code: " + response.StatusCode);
 
-			var readTask = response.Content.ReadAsAsync<T>();
-			var result = readTask.Result;
-			return result;
+			return response.Content.ReadAsAsync<T>().Result;
 		}
 
 		/// <summary>
@@ -57,15 +54,12 @@ namespace ZalvaZo.Cloud.BL
 		/// </summary>
 		ResponseT IHttpService.Post<RequestT, ResponseT>(string url, RequestT request)
 		{
-			var task = httpClient.PostAsJsonAsync(url, request);
-			var response = task.Result;
+			var response = httpClient.PostAsJsonAsync(url, request).Result;
 
 			if(response.IsSuccessStatusCode == false)
 				throw new Exception("HTTP POST to url " + url + " failed with status code: " + response.StatusCode);
 
-			var readTask = response.Content.ReadAsAsync<ResponseT>();
-			var result = readTask.Result;
-			return result;
+			return response.Content.ReadAsAsync<ResponseT>().Result;
 		}
 
 		void IDisposable.Dispose()
