@@ -374,14 +374,12 @@ namespace ZalvaZo.Cloud.BL
 				throw new Exception("Failed to calculate expiration date for cardType: " + cardType);
 			}
 
-			DateTime result = issuedDate.Add(period);
-			return result;
+			return issuedDate.Add(period);
 		}
 
 		public string ResolveImagePath(string imageFileName)
 		{
-			string path = Path.Combine(ImagesDirPath, imageFileName);
-			return path;
+			return Path.Combine(ImagesDirPath, imageFileName);
 		}
 
 		public bool AutoCardType

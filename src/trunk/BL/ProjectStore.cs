@@ -57,9 +57,7 @@ namespace ZalvaZo.Cloud.BL
 
 			ProjectManifestXml manifest = LoadManifest(dirPath);
 
-			var project = new CloudProject(this, manifest.ProjectID, dirPath, manifest);
-
-			return project;
+			return new CloudProject(this, manifest.ProjectID, dirPath, manifest);
 		}
 
 		public CloudProject OpenProjectFromServer(string webServerUrl, string authToken, int projectId)
@@ -88,8 +86,7 @@ namespace ZalvaZo.Cloud.BL
 					ProjectManifestXml manifest = LoadManifest(projectDirPath);
 					if(manifest.ProjectID == projectId)
 					{
-						var project = OpenProjectFromDirectory(projectDirPath);
-						return project;
+						return OpenProjectFromDirectory(projectDirPath);
 					}
 				}
 			}
@@ -140,8 +137,7 @@ namespace ZalvaZo.Cloud.BL
 		public DateTime GetManifestLastModifiedDate(string projectDirPath)
 		{
 			string filePath = GetManifestFilePath(projectDirPath);
-			DateTime lastModified = File.GetLastWriteTime(filePath);
-			return lastModified;
+			return File.GetLastWriteTime(filePath);
 		}
 
 		private void Validate(ProjectManifestXml manifest)
@@ -168,8 +164,7 @@ namespace ZalvaZo.Cloud.BL
 
 		private string GetManifestFilePath(string projectDirPath)
 		{
-			string filePath = Path.Combine(projectDirPath, "manifest.xml");
-			return filePath;
+			return Path.Combine(projectDirPath, "manifest.xml");
 		}
 
 		public string GetProjectDirPath(ProjectDTO project)
