@@ -1,7 +1,6 @@
 using ZalvaZo.Cloud.Protocol;
 using ZalvaZo.Common;
 using ZalvaZo.Common.Logging;
-using System.Net.NetworkInformation;
 
 namespace ZalvaZo.Cloud.BL
 {

@@ -6,7 +6,6 @@ using ZalvaZo.Common;
 using ZalvaZo.Common.Logging;
 using System.IO;
 using System.Reflection;
-using System.Net.NetworkInformation;
 
 namespace ZalvaZo.Cloud.BL
 {
